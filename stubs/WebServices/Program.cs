@@ -160,7 +160,7 @@ namespace WebServices
         private static string[] ReadRequestLine(Stream stream)
         {
             StringBuilder head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n"))
+            while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
             {
                 int b = stream.ReadByte();
                 if (b < 0)
